@@ -412,14 +412,14 @@ public class MainScriptVinkel : MonoBehaviour
 	}
 
 	/// <summary>
-	/// This repeats the close branch of ListButtonOnClick but leaves showingList untouched. The
-	/// next tap on the list button therefore takes the close branch again, because showingList is
-	/// still true.
+	/// This repeats the close branch of ListButtonOnClick, so the next tap on the list button opens
+	/// the list again.
 	/// </summary>
 	public void BackToMeasButtonOnClick ()
 	{
 
 		if (buttonsenabled) {
+			showingList = false;
 			Vector3 from = MainPanel.transform.localPosition;
 			MainPanel.GetComponent<TweenPosition> ().from = from;
 			from.y = 0;

@@ -201,7 +201,7 @@ public class VinkelApplikation : MonoBehaviour {
 		string sr = string.Empty;
 		try {
 
-			sr = "point#\ttime\tABS/REL\tαR\tβR\tα(M-R)\tβ(M-R)R\r\n";
+			sr = "point#\ttime\tABS/REL\tαR\tβR\tα(M-R)\tβ(M-R)\r\n";
 			for (int i = 0;i < measlist.Length;i++) {
 				sr = sr + (i + 1) + "\t" + measlist[i] + "\t" + "\r\n";
 			}
