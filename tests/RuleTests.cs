@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -169,8 +168,9 @@ public class RuleTests : AppTest
 	public void Save_ThatCannotWrite_ShowsTheFailToast ()
 	{
 		Connect (true, M);
-		string folder = Path.Combine (dir, "data", "Download", "MEAXloggar");
-		for (int s = 0; s < 3; s++) { Directory.CreateDirectory (Path.Combine (folder, "logfile" + DateTime.Now.AddSeconds (s).ToString ("yyyyMMdd_HHmmss") + ".txt")); }
+		// The log folder is there, but no file can be made in it.
+		Directory.CreateDirectory (Path.Combine (dir, "data", "Download"));
+		Directory.CreateSymbolicLink (Path.Combine (dir, "data", "Download", "MEAXloggar"), "/proc");
 		Run ("Main SaveButtonOnClick");
 		Assert.Contains ("toast: FAIL", shown.ToString ());
 		Assert.DoesNotContain ("share:", shown.ToString ());
