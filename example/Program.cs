@@ -100,7 +100,8 @@ public static class Host
 			// The tapped object is the argument where that is an object: the UI kit sends no tap to a
 			// hidden one, or to one whose collider is off.
 			GameObject tapped = arg as GameObject ?? target;
-			if (target == null || !tapped.activeInHierarchy || (tapped.GetComponent<BoxCollider> () != null && !tapped.GetComponent<BoxCollider> ().enabled)) {
+			BoxCollider collider = tapped == null ? null : tapped.GetComponent<BoxCollider> ();
+			if (target == null || !tapped.activeInHierarchy || (collider != null && !collider.enabled)) {
 				Console.WriteLine ("no tap on " + (target == null ? words [0] : tapped.name));
 			} else {
 				target.BroadcastMessage (words [1], arg);
@@ -127,7 +128,8 @@ public static class Host
 		float f;
 		bool b;
 		string[] xy = text.Split (',');
-		if (Lookup (text) != null) { return Lookup (text); }
+		GameObject go = Lookup (text);
+		if (go != null) { return go; }
 		if (int.TryParse (text, NumberStyles.Integer, CultureInfo.InvariantCulture, out i)) { return i; }
 		if (float.TryParse (text, NumberStyles.Float, CultureInfo.InvariantCulture, out f)) { return f; }
 		if (bool.TryParse (text, out b)) { return b; }
@@ -158,7 +160,7 @@ public static class Host
 		return text;
 	}
 
-	static bool Highlighted (GameObject go)
+	public static bool Highlighted (GameObject go)
 	{
 		return go.GetComponent<UISprite> ().spriteName == "l201_settings-35";
 	}

@@ -67,11 +67,6 @@ public abstract class AppTest : IDisposable
 		return new UILabel[] { main.F1Label, main.F2Label, main.F3Label, main.F4Label, main.F5Label }.Select (l => l.text).ToArray ();
 	}
 
-	protected static bool Highlighted (GameObject go)
-	{
-		return go.GetComponent<UISprite> ().spriteName == "l201_settings-35";
-	}
-
 	protected static bool Warning {
 		get { return main.DarkMask.activeSelf; }
 	}

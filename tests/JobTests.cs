@@ -15,8 +15,8 @@ public class JobTests : AppTest
 		Assert.Equal ("VERSION 1.0.2", main.versionlabel.text);
 		Assert.Equal (3, app.M.decimals);
 		Assert.Equal (3, app.R.decimals);
-		Assert.True (Highlighted (main.Resolution001));
-		Assert.False (Highlighted (main.Resolution01));
+		Assert.True (Host.Highlighted (main.Resolution001));
+		Assert.False (Host.Highlighted (main.Resolution01));
 	}
 
 	[Fact]
@@ -59,13 +59,13 @@ public class JobTests : AppTest
 	{
 		Connect (true, M);
 		Assert.Equal (3, app.M.connectStatus);
-		Assert.True (Highlighted (main.Found1));
+		Assert.True (Host.Highlighted (main.Found1));
 		Assert.True (main.Found2.GetComponent<BoxCollider> ().enabled);
 		Run ("Main ZeroButtonOnClick");
 		Assert.True (app.isZeroed);
 		Run ("Main SettingsButtonOnClick", "Main onConnectClick Found1");
 		Assert.Equal (0, app.M.connectStatus);
-		Assert.False (Highlighted (main.Found1));
+		Assert.False (Host.Highlighted (main.Found1));
 		Assert.True (main.Found2.GetComponent<BoxCollider> ().enabled);
 		Assert.False (app.isZeroed);
 		Assert.True (main.ZeroButton.activeSelf);
@@ -169,11 +169,11 @@ public class JobTests : AppTest
 	{
 		Run ("Main onResolutionClick Resolution01");
 		Assert.Equal ((2, 2), (app.M.decimals, app.R.decimals));
-		Assert.True (Highlighted (main.Resolution01));
-		Assert.False (Highlighted (main.Resolution001));
+		Assert.True (Host.Highlighted (main.Resolution01));
+		Assert.False (Host.Highlighted (main.Resolution001));
 		Restart ();
 		Assert.Equal ((2, 2), (app.M.decimals, app.R.decimals));
-		Assert.True (Highlighted (main.Resolution01));
+		Assert.True (Host.Highlighted (main.Resolution01));
 	}
 
 	[Fact]

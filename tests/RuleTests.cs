@@ -105,7 +105,7 @@ public class RuleTests : AppTest
 		Units (Both);
 		Run ("wait 2");
 		Assert.Equal (3, app.M.connectStatus);
-		Assert.True (Highlighted (main.Found1));
+		Assert.True (Host.Highlighted (main.Found1));
 	}
 
 	[Fact]
