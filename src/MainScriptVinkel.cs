@@ -131,7 +131,7 @@ public class MainScriptVinkel : MonoBehaviour
 		// With no sensor left connected, zero and half are cleared and the buttons go back to
 		// their initial state. This way a later reconnect does not keep stale offsets.
 		if (myApplication.td1connected || myApplication.td2connected) {
-			buttonsenabled = true;
+			buttonsenabled = !showingsettings;
 		} else {
 			//else it should be disabled and set to zero
 			buttonsenabled = false;
@@ -952,8 +952,8 @@ public class MainScriptVinkel : MonoBehaviour
 		versionlabel.text = version;
 		EvnelioBluetooth.Debugprint ("instance: " + myApplication);
 
-		// PlayerPrefs.GetInt returns 0 when the key was never saved, so on first launch decimals
-		// is 0 and the else branch highlights the 0.01 button.
+		// PlayerPrefs.GetInt returns 0 when the key was never saved, so on first launch the decimals
+		// setter turns it into 3 and the else branch highlights the 0.001 button.
 		myApplication.M.decimals = PlayerPrefs.GetInt ("resolution");
 		myApplication.R.decimals = myApplication.M.decimals;
 		if (myApplication.M.decimals == 2) {

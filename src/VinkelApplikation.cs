@@ -174,7 +174,8 @@ public class VinkelApplikation : MonoBehaviour {
 		EvnelioBluetooth.Debugprint("logging name " + filename);
 		
         try {
-            sr = new StreamWriter (filename);
+            // The using closes the file also when a write fails.
+            using (sr = new StreamWriter (filename)) {
             sr.WriteLine("point#\ttime\tABS/REL\tαR\tβR\tα(M-R)\tβ(M-R)");
 
             for (int i = 0;i < measlist.Length;i++) {
@@ -182,6 +183,7 @@ public class VinkelApplikation : MonoBehaviour {
             }
 
 			sr.Close();
+            }
 
 		} catch (Exception e) {
 			EvnelioBluetooth.Debugprint("logging failed " + e.Message);

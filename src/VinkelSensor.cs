@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using UnityEngine;
 
 public class VinkelSensor : Sensor
@@ -155,22 +156,24 @@ public class VinkelSensor : Sensor
 
     /// <summary>
     /// Averages at most 22 samples, because the loop stops at the buffer length. The divisor is the
-    /// number of slots visited, so count 0 gives 0/0, which is NaN.
+    /// number of valid samples among them, so count 0 or no valid sample gives 0/0, which is NaN.
     /// </summary>
     public float getAverageAraw(int count) {
 
 		int i = 0;
+		int n = 0;
 		float tsum = 0.0f;
 
 		for (; i < count; i++) {
             if (i < Araw.Length) { // Make sure that there are values
-                if ((Araw[i].value != float.NaN) && Araw[i].valid) {
+                if (!float.IsNaN (Araw[i].value) && Araw[i].valid) {
                     tsum += Araw[i].value;
+                    n++;
                 }
             } else { break; }
 		}
 
-		tsum /= i;
+		tsum /= n;
 		
 		EvnelioBluetooth.Debugprint ("JR Average: " + tsum + ", raw: " + Araw[0] + ", count: " + count);
 		
@@ -180,17 +183,19 @@ public class VinkelSensor : Sensor
 	public float getAverageBraw(int count) {
 		
 		int i = 0;
+		int n = 0;
 		float tsum = 0.0f;
 		
 		for (; i < count; i++) {
             if (i < Braw.Length) { // Make sure that there are values
-                if ((Braw[i].value != float.NaN) && Braw[i].valid) {
+                if (!float.IsNaN (Braw[i].value) && Braw[i].valid) {
                     tsum += Braw[i].value;
+                    n++;
                 }
             } else { break; }
 		}
 		
-		tsum /= i;
+		tsum /= n;
 
         EvnelioBluetooth.Debugprint("JR Average: " + tsum + ", raw: " + Braw[0] + ", count: " + count);
 		
@@ -208,9 +213,9 @@ public class VinkelSensor : Sensor
 			waitingforresponse = false;
 			
             if (inputs.Contains ("Y=")) { 
-				// Reads a fixed 8-character field after "Y=" using float.Parse with the current
-				// culture. A shorter field throws.
-				Aval = float.Parse (inputs.Substring (inputs.IndexOf ("Y=") + 2, 8));
+				// Reads a fixed 8-character field after "Y=" using float.Parse with the invariant
+				// culture, as the unit always sends a dot. A shorter field throws.
+				Aval = float.Parse (inputs.Substring (inputs.IndexOf ("Y=") + 2, 8), CultureInfo.InvariantCulture);
 				
                 for (int i = (Araw.Length - 1); i > 0; --i) { Araw[i] = Araw[i - 1]; }
                 // Aval is assigned first so that the stored sample reflects the new reading.
@@ -219,7 +224,7 @@ public class VinkelSensor : Sensor
 				msgret = msgret + "Y,";
 			}
             if (inputs.Contains ("X=")) { 
-				Bval = float.Parse (inputs.Substring (inputs.IndexOf ("X=") + 2, 8));
+				Bval = float.Parse (inputs.Substring (inputs.IndexOf ("X=") + 2, 8), CultureInfo.InvariantCulture);
 
                 for (int i = (Braw.Length - 1); i > 0; --i) { Braw[i] = Braw[i - 1]; }
                 Braw[0].value = getBdisp();
@@ -227,7 +232,7 @@ public class VinkelSensor : Sensor
 				msgret = msgret + "X,";
 			}
             if (inputs.Contains ("R=")) { 
-				Rval = float.Parse (inputs.Substring (inputs.IndexOf ("R=") + 2, 8));
+				Rval = float.Parse (inputs.Substring (inputs.IndexOf ("R=") + 2, 8), CultureInfo.InvariantCulture);
 				msgret = msgret + "R,";
 			}
 			if (inputs.Contains ("Battery")) {

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -21,6 +22,15 @@ public class RuleTests : AppTest
 		Assert.Equal ((10.5f, 75), (sensor.Rval, sensor.batterylevel));
 		sensor.waitingforresponse = true;
 		Assert.Equal ("", sensor.rxHandler ("<0:10:>"));
+		// A phone whose culture writes a comma reads the unit's dot the same.
+		CultureInfo comma = (CultureInfo) CultureInfo.InvariantCulture.Clone ();
+		comma.NumberFormat.NumberDecimalSeparator = ",";
+		comma.NumberFormat.NumberGroupSeparator = ".";
+		CultureInfo.CurrentCulture = comma;
+		sensor.waitingforresponse = true;
+		sensor.rxHandler (angles);
+		CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+		Assert.Equal ((1.25f, -0.5f), (sensor.Aval, sensor.Bval));
 	}
 
 	[Theory]
@@ -47,6 +57,10 @@ public class RuleTests : AppTest
 		Assert.Equal (19.5f, sensor.getAverageAraw (30));
 		Assert.Equal (-29.5f, sensor.getAverageBraw (2));
 		Assert.True (float.IsNaN (sensor.getAverageAraw (0)));
+		VinkelSensor fresh = new VinkelSensor ("10");
+		fresh.waitingforresponse = true;
+		fresh.rxHandler ("<0:10:G(YX):Y=+02.0000:X=-01.0000:Ok:>");
+		Assert.Equal ((2f, -1f), (fresh.getAverageAraw (30), fresh.getAverageBraw (30)));
 		sensor.zero ();
 		sensor.waitingforresponse = true;
 		sensor.rxHandler ("<0:20:G(YX):Y=+31.0000:X=-31.0000:Ok:>");
