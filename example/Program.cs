@@ -69,7 +69,7 @@ public static class Host
 		for (int i = 0; i < 8; i++) {
 			GameObject child = new GameObject (i < 7 ? "Label" + i : "DeleteButton");
 			child.transform.parent = row.transform;
-			if (i < 7) { child.AddComponent<UILabel> (); } else { child.AddComponent<dordariaButtonNorlarixVinkel> (); }
+			if (i < 7) { child.AddComponent<UILabel> (); } else { child.AddComponent<DeleteButtonScriptVinkel> (); }
 		}
 		main.listrowprefaben = row;
 		Frames (0.1f);

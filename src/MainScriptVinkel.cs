@@ -809,8 +809,8 @@ public class MainScriptVinkel : MonoBehaviour
 		GameObject child = GameObject.Find ("listrowprefab(Clone)"); 
 		UILabel[] tl = child.GetComponentsInChildren<UILabel> ();
 
-		child.GetComponentInChildren<dordariaButtonNorlarixVinkel> ().OnPressedDelete += new dordariaButtonNorlarixVinkel.PressCallback (removerowclick);
-		child.GetComponentInChildren<dordariaButtonNorlarixVinkel> ().rowid = nextId;
+		child.GetComponentInChildren<DeleteButtonScriptVinkel> ().OnPressedDelete += new DeleteButtonScriptVinkel.PressCallback (removerowclick);
+		child.GetComponentInChildren<DeleteButtonScriptVinkel> ().rowid = nextId;
 
 		// The first label gets the 1-based row number. The rest take tab-separated fields in
 		// order, so rowdata needs at least one field per remaining label, or indexing throws.

@@ -1,7 +1,7 @@
 using UnityEngine;
 
 /// <summary>The delete button in a list row: a tap hands the row's id to OnPressedDelete.</summary>
-public class dordariaButtonNorlarixVinkel : MonoBehaviour
+public class DeleteButtonScriptVinkel : MonoBehaviour
 {
 	public delegate void PressCallback (int id);
 	public PressCallback OnPressedDelete;
