@@ -276,7 +276,7 @@ public class VinkelApplikation : MonoBehaviour {
 	}
 
 	public bool startSensorLoop() {
-		comState = 2;
+		comState = connecting;
 		sendNextMessage ();
 		measuring = true;
 
@@ -287,7 +287,7 @@ public class VinkelApplikation : MonoBehaviour {
 	/// Returns false when the loop was not running.
 	/// </summary>
 	public bool stopSensorLoop() {
-		if (comState == 2) {
+		if (comState == connecting) {
 			measuring = false;
 			comState = disconnected;
 
@@ -518,10 +518,10 @@ public class VinkelApplikation : MonoBehaviour {
 	}
 
 	/// <summary>
-	/// Sends only while comState is 2, the value startSensorLoop sets. stopSensorLoop resets it, so
-	/// the request chain ends after the reply in flight. Queued pending messages go first, M before
-	/// R. After that the poll cycles through loopstate 0 to 3 as R angles, M angles, R battery, M
-	/// battery. A step whose unit is not connected falls through to the next one.
+	/// Sends only while comState is connecting, the value startSensorLoop sets. stopSensorLoop resets
+	/// it, so the request chain ends after the reply in flight. Queued pending messages go first, M
+	/// before R. After that the poll cycles through loopstate 0 to 3 as R angles, M angles, R
+	/// battery, M battery. A step whose unit is not connected falls through to the next one.
 	/// </summary>
 	private bool sendNextMessagex() {
 		
