@@ -18,7 +18,7 @@ public class MainScriptVinkel : MonoBehaviour
 	/// the screen width in UI units for a 640-unit-high layout. On a 16:9 landscape screen the
 	/// ratio is about 1.778, giving roughly 1138.
 	/// </summary>
-	private static float screenRatio = (float) Screen.width / (float) Screen.height;
+	private static float screenRatio = (float) Screen.width / Screen.height;
 
 	private bool logging = false;
 	private string filename;
