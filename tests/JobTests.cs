@@ -3,7 +3,9 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 
-/// <summary>One test a job of ../shared/JOBS.md, run through the start's objects and frames.</summary>
+/// <summary>
+/// One test for each thing a user does with the app, run through the start's objects and frames.
+/// </summary>
 public class JobTests : AppTest
 {
 	[Fact]
